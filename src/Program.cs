@@ -95,7 +95,7 @@ namespace AlnoRel
         {
             // A console launch already has a standard output handle; only when it is missing does
             // the launcher attach to the parent's console.
-            if (GetStdHandle(-11 /* STD_OUTPUT */) == IntPtr.Zero)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && GetStdHandle(-11 /* STD_OUTPUT */) == IntPtr.Zero)
                 AttachConsole(-1 /* ATTACH_PARENT_PROCESS */);
             // UTF-8 without a byte order mark keeps a BOM out of redirected output; failure to set
             // the encoding is ignored.
