@@ -95,7 +95,7 @@ namespace AlnoRel.Tests
             Start("openssl", $"x509 -in {cert} -outform der -out {cert}.der").WaitForExit();
             string pin = Updater.HashFile(cert + ".der");
             Serve($"--cert {cert} --key {key}");
-            Endpoint.Override(null, "00" + pin.Substring(2));
+            Endpoint.Override(null, new string('0', 64));
             Assert.Equal(Strings.T("err_cert"), Theme.Describe(Assert.Throws<WebException>(() => Api.GetManifest())));
             // Case and colons do not count.
             Endpoint.Override(null, pin.ToUpperInvariant().Insert(2, ":"));
