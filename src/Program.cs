@@ -65,7 +65,7 @@ namespace AlnoRel
             // After a self-update, leftovers are cleaned on a background thread so the window is
             // not held up; IsBackground lets the process exit without waiting for it.
             if (Has(args, "--updated"))
-                new Thread(new ThreadStart(Updater.CleanupOld)) { IsBackground = true }.Start();
+                new Thread(Updater.CleanupOld) { IsBackground = true }.Start();
 
             if (Has(args, "--selftest"))
             {
