@@ -69,19 +69,19 @@ namespace AlnoRel
 
             if (Has(args, "--selftest"))
             {
-                Console0();
+                PrepareConsole();
                 return SelfTest.Run();
             }
             // The journal test runs only with an explicit --game-dir; without one the flag is
             // ignored and the window opens.
             if (Has(args, "--journal-test") && !string.IsNullOrEmpty(gd))
             {
-                Console0();
+                PrepareConsole();
                 return SelfTest.RunJournalOnly();
             }
             if (Has(args, "--update-only"))
             {
-                Console0();
+                PrepareConsole();
                 return UpdateOnly(args);
             }
 
@@ -91,7 +91,7 @@ namespace AlnoRel
             return 0;
         }
 
-        private static void Console0()
+        private static void PrepareConsole()
         {
             // A console launch already has a standard output handle; only when it is missing does
             // the launcher attach to the parent's console.
